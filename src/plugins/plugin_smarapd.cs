@@ -257,7 +257,7 @@ namespace plugins {
                         if (consultarResposta.Situacao == 4) {
                             if (!Directory.Exists("lotes")) Directory.CreateDirectory("lotes");
                             ConsultarLoteRpsRespostaListaNfse lr = (ConsultarLoteRpsRespostaListaNfse)consultarResposta.Item;
-                            numeroNFArquivo = (envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + (long.Parse(lr.CompNfse[0].Nfse.InfNfse.Numero)).ToString());
+                            numeroNFArquivo = (envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + (long.Parse(gsNumeroNota)).ToString());
                             StreamWriter sw = new StreamWriter("lotes\\" + numeroNFArquivo);
                             sw.WriteLine((long.Parse(lr.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)).ToString());
                             sw.WriteLine(lr.CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
@@ -970,6 +970,7 @@ namespace plugins {
             int.TryParse(Funcoes.FunGenericas.BuscaComplementosConfigurador(cnpj, "Timeout").Trim(), out timeOut);
             if (timeOut > 0) {
                 Log.WriteLine("Timeout original: " + req.Timeout + "; alterado para: " + timeOut);
+                req.Timeout = timeOut;
             }
             //
             req.Method          = "POST";
