@@ -137,7 +137,7 @@ namespace plugins {
                 //
                 // Se foi nota com erro eu quero o arquivo nota com erro para montar um objeto, que seria o erro, para voltar.
                 //
-                if (File.Exists("lotes\\" + erroNomeArquivo)) {
+                if (File.Exists(Path.Combine("lotes", erroNomeArquivo))) {
                     StreamReader erroFile   = new StreamReader("lotes\\" + erroNomeArquivo);
                     erro                    = erroFile.ReadLine();
                     erroFile.Close();
@@ -286,7 +286,7 @@ namespace plugins {
             try {
                 string erro = "";
                 string erroNomeArquivo = (envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero)) + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + ".erro";
-                if (File.Exists("lotes\\" + erroNomeArquivo)) {
+                if (File.Exists(Path.Combine("lotes", erroNomeArquivo))) {
                     StreamReader erroFile = new StreamReader("lotes\\" + erroNomeArquivo);
                     erro = erroFile.ReadLine();
                     erroFile.Close();
