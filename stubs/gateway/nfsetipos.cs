@@ -42,7 +42,7 @@ namespace nfsetipos {
         public tcDadosPrestador DadosPrestador;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class BeltaroEnviarLoteRpsEnvio {
         public EnviarLoteRpsEnvio EnviarLoteRpsEnvio;
         public tcCredenciais Credenciais;
@@ -51,27 +51,27 @@ namespace nfsetipos {
         public tcComplementoLote ComplementoLote;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class BeltaroConsultarLoteRpsEnvio {
         public string Ambiente;
         public ConsultarLoteRpsEnvio ConsultarLoteRpsEnvio;
         public tcCredenciais Credenciais;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class BeltaroConsultarNfseRpsEnvio {
         public string Ambiente;
         public ConsultarNfseRpsEnvio ConsultarNfseRpsEnvio;
         public tcCredenciais Credenciais;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class BeltaroConsultarNfseEnvio {
         public ConsultarNfseFaixaEnvio ConsultarNfseFaixaEnvio;
         public tcCredenciais Credenciais;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class BeltaroCancelarNfseEnvio {
         public CancelarNfseEnvio CancelarNfseEnvio;
         public tcCredenciais Credenciais;
@@ -294,7 +294,7 @@ namespace nfsetipos {
         [XmlElement("CompNfse")] public tcCompNfse[] CompNfse;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class ConsultarLoteRpsResposta {
         public sbyte Situacao;
         [XmlElement("ListaNfse", typeof(ConsultarLoteRpsRespostaListaNfse))]
@@ -302,7 +302,7 @@ namespace nfsetipos {
         public object Item;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class ConsultarNfseRpsResposta {
         [XmlElement("CompNfse", typeof(tcCompNfse))]
         [XmlElement("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
@@ -314,7 +314,7 @@ namespace nfsetipos {
         [XmlElement("CompNfse")] public tcCompNfse[] CompNfse;
     }
 
-    [XmlType(Namespace = Abrasf.Ns)]
+    [XmlType(Namespace = Abrasf.Ns), XmlRoot(Namespace = Abrasf.Ns)]
     public class ConsultarNfseFaixaResposta {
         [XmlElement("ListaNfse", typeof(ConsultarNfseFaixaRespostaListaNfse))]
         [XmlElement("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
