@@ -23,15 +23,7 @@ namespace plugins {
                 XmlDocument doc = Serializa(ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio, envio));
                 ConverteDecimais(doc.DocumentElement);
                 //
-                DadosComunicacao com = new DadosComunicacao();
-                com.certificado = certificado;
-                com.usuario = envio.Credenciais.Usuario;
-                com.hash = HashSenha(envio.Credenciais.Senha);
-                com.operacao = "nfdEntrada";
-                if (!url.EndsWith("/")) {
-                    url = url + "/";
-                }
-                com.url = url + "WSEntrada";
+                DadosComunicacao com = ComunicacaoEntrada(envio.Credenciais, url, certificado);
                 com.xml = doc.DocumentElement.OuterXml;
                 string response = RespostaSoap(Transmite(com, cnpj), "nfdEntradaResponse");
                 //
@@ -67,16 +59,8 @@ namespace plugins {
             Log.WriteLine("plugin_smarapd BeltaroCancelarNfse " + VERSAO);
             try {
                 string cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-                DadosComunicacao com = new DadosComunicacao();
-                com.certificado = certificado;
-                com.usuario = envio.Credenciais.Usuario;
-                com.hash = HashSenha(envio.Credenciais.Senha);
-                com.operacao = "nfdEntrada";
+                DadosComunicacao com = ComunicacaoEntrada(envio.Credenciais, url, certificado);
                 com.idtEnvioCancelamento = "C";
-                if (!url.EndsWith("/")) {
-                    url = url + "/";
-                }
-                com.url = url + "WSEntrada";
                 com.xml = Serializa(ConverteCancelarNfseEnvio(envio)).DocumentElement.OuterXml;
                 string response = RespostaSoap(Transmite(com, cnpj), "nfdEntradaCancelarResponse");
                 gsNumeroNota = "";
@@ -87,6 +71,19 @@ namespace plugins {
             } catch (Exception e) {
                 resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_smarapd</Mensagem><Correcao>" + e.Message + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
             }
+        }
+        //
+        private DadosComunicacao ComunicacaoEntrada(tcCredenciais credenciais, string url, X509Certificate2 certificado) {
+            DadosComunicacao com = new DadosComunicacao();
+            com.certificado = certificado;
+            com.usuario = credenciais.Usuario;
+            com.hash = HashSenha(credenciais.Senha);
+            com.operacao = "nfdEntrada";
+            if (!url.EndsWith("/")) {
+                url = url + "/";
+            }
+            com.url = url + "WSEntrada";
+            return com;
         }
         //
         private XmlDocument Serializa(object obj) {
