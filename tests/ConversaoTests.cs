@@ -12,9 +12,7 @@ public class ConversaoTests {
     readonly plugin_smarapd plugin = new plugin_smarapd();
 
     public ConversaoTests() {
-        string pasta = Path.Combine(Path.GetTempPath(), "smarapd-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(pasta);
-        Directory.SetCurrentDirectory(pasta);
+        PastaDeTrabalho.Nova();
     }
 
     [Fact]
@@ -66,5 +64,14 @@ public class ConversaoTests {
         string r = plugin.ConverteCancelarNfseRespostaOrig("Erro: nota 7 já cancelada", Cancelamento());
         Assert.Contains("<Codigo>E99</Codigo><Mensagem>Erro: nota 7 já cancelada</Mensagem>", r);
         Assert.DoesNotContain("RetCancelamento", r);
+    }
+}
+
+static class PastaDeTrabalho {
+    // A fresh working folder: the plug-in keeps lotes\, the log and the settings there.
+    public static void Nova() {
+        string pasta = Path.Combine(Path.GetTempPath(), "smarapd-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(pasta);
+        Directory.SetCurrentDirectory(pasta);
     }
 }
