@@ -192,9 +192,12 @@ public class JobTests : IClassFixture<ServicoFixture> {
     [Fact]
     public void SenhaErradaERecusadaPelaPrefeitura() {
         Envia(Amostra<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps"));
+        ConsultaLote();
         ConsultarLoteRpsResposta r = ConsultaLote("outra");
         Assert.Equal(3, r.Situacao);
         Assert.Contains("senha", ((ListaMensagemRetorno)r.Item).MensagemRetorno[0].Mensagem);
+        // The refusal is not kept as the city XML of the note consulted before.
+        Assert.Contains("<NumeroNota>" + Ultima.Numero + "</NumeroNota>", File.ReadAllText(Path.Combine("xmlprefeitura", Cnpj + "." + Ultima.Numero + ".xml")));
     }
 
     // The generated SOAP clients, pointed at the stand-in.

@@ -29,7 +29,7 @@ namespace plugins {
         //
         private string layoutCariacica = "";
         private bool usaLayoutCariacica = false;
-        private static string gsNumeroNota = "";
+        private string gsNumeroNota = "";
         //
         public void RetornaURLs(ref string producao, ref string homologacao) {
             producao     = "http://apps.MUNICIPIO.UF.gov.br:8080/tbw/services";
@@ -131,6 +131,7 @@ namespace plugins {
         //
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta) {
             Log.WriteLine("plugin_smarapd BeltaroConsultarLoteRps " + VERSAO);
+            gsNumeroNota = "";
             try {
                 string erro                         = "";
                 string erroNomeArquivo = (envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo) + ".erro";
@@ -283,6 +284,7 @@ namespace plugins {
         public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta) {
             //
             Log.WriteLine("plugin_smarapd BeltaroConsultarNfseRps " + VERSAO);
+            gsNumeroNota = "";
             try {
                 string erro = "";
                 string erroNomeArquivo = (envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero)) + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + ".erro";
@@ -384,6 +386,7 @@ namespace plugins {
         //
         public void BeltaroConsultarNfse(BeltaroConsultarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta) {
             Log.WriteLine("plugin_smarapd BeltaroConsultarNfse " + VERSAO);
+            gsNumeroNota = "";
             string numeroNota = envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial;
             if (numeroNota.Length > 6) {
                 numeroNota = numeroNota.Substring(numeroNota.Length - 6);
