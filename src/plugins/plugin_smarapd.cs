@@ -233,7 +233,7 @@ namespace plugins {
                     if ( response.ToLower().Contains("erro:")) 
                         resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                             "<Situacao>3</Situacao>" + "<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo>" +
-                            "<Mensagem>" + response + "</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                            "<Mensagem>" + System.Security.SecurityElement.Escape(response) + "</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                     else {
                     //
                     // Converte a Resposta
@@ -306,7 +306,7 @@ namespace plugins {
                                "<ListaMensagemRetorno>" +
                                "<MensagemRetorno>" +
                                "<Codigo>E99</Codigo>" +
-                               "<Mensagem>" + erro + "</Mensagem>" +
+                               "<Mensagem>" + System.Security.SecurityElement.Escape(erro) + "</Mensagem>" +
                                "</MensagemRetorno>" +
                                "</ListaMensagemRetorno>" +
                                "</ConsultarLoteRpsResposta>";
@@ -830,7 +830,7 @@ namespace plugins {
                 if (!respPref.ToUpper().Contains("SUCESSO")) {
                     Log.WriteLine("Cancelamento com Erros !");
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">";
-                    resposta = resposta + "<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + respPref + "</Mensagem></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                    resposta = resposta + "<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(respPref) + "</Mensagem></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
                 } else {
                     Log.WriteLine("Cancelamento efetivado com sucesso !");
                     //
