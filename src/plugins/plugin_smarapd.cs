@@ -706,8 +706,8 @@ namespace plugins {
             docResp.XmlResolver = null;
             docResp.LoadXml(resp);
             ConsultarLoteRpsResposta dest = new ConsultarLoteRpsResposta();
-            XmlNodeList erros = docResp.GetElementsByTagName("nfdok", "*");
-            if (erros != null && erros.Count > 0) {
+            XmlNodeList nfdOk = docResp.GetElementsByTagName("nfdok", "*");
+            if (nfdOk != null && nfdOk.Count > 0) {
                 dest.Situacao = 4;
                 ConsultarLoteRpsRespostaListaNfse listaDest = new ConsultarLoteRpsRespostaListaNfse();
                 listaDest.CompNfse = new tcCompNfse[1];
@@ -779,8 +779,8 @@ namespace plugins {
             docResp.XmlResolver = null;
             docResp.LoadXml(resp);
             ConsultarNfseFaixaResposta dest = new ConsultarNfseFaixaResposta();
-            XmlNodeList erros = docResp.GetElementsByTagName("nfdok", "*");
-            if (erros != null && erros.Count > 0) {
+            XmlNodeList nfdOk = docResp.GetElementsByTagName("nfdok", "*");
+            if (nfdOk != null && nfdOk.Count > 0) {
                 ConsultarNfseFaixaRespostaListaNfse listaDest = new ConsultarNfseFaixaRespostaListaNfse();
                 listaDest.CompNfse = new tcCompNfse[1];
                 listaDest.CompNfse[0] = new tcCompNfse();
@@ -805,8 +805,8 @@ namespace plugins {
             docResp.XmlResolver = null;
             docResp.LoadXml(resp);
             ConsultarNfseRpsResposta dest = new ConsultarNfseRpsResposta();
-            XmlNodeList erros = docResp.GetElementsByTagName("nfdok", "*");
-            if (erros != null && erros.Count > 0) {
+            XmlNodeList nfdOk = docResp.GetElementsByTagName("nfdok", "*");
+            if (nfdOk != null && nfdOk.Count > 0) {
                 tcCompNfse nfse = new tcCompNfse();
                 nfse.Nfse = new tcNfse();
                 nfse.Nfse.versao = "2.00";
