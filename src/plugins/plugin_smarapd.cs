@@ -170,7 +170,7 @@ namespace plugins {
                     if (vetor.Length > 2) {
                         pc.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo = sbyte.Parse(vetor[2]);
                     } else {
-                        pc.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo = (sbyte)1;
+                        pc.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo = 1;
                     }
                     //
                     // Parametros Prestador
@@ -392,7 +392,7 @@ namespace plugins {
                 numeroNota = numeroNota.Substring(numeroNota.Length - 6);
             }
             try {
-                string numeroNotaArquivo = (envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(numeroNota)).ToString();
+                string numeroNotaArquivo = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + "." + long.Parse(numeroNota);
                 //
                 // Extrai dados da Nota
                 //
@@ -565,7 +565,7 @@ namespace plugins {
             if (envio.ComplementoServicos != null && envio.ComplementoServicos.Length > 0) {
                 dest.nfd.tbservico = new servico[envio.ComplementoServicos.Length];
                 for (int i = 0; i < envio.ComplementoServicos.Length; i++) {
-                    tcComplementoServico srv1 = (tcComplementoServico)envio.ComplementoServicos[i];
+                    tcComplementoServico srv1 = envio.ComplementoServicos[i];
                     dest.nfd.tbservico[i] = new servico();
 
                     //
@@ -617,10 +617,10 @@ namespace plugins {
 
                     //
                     dest.nfd.tbservico[i].descricao = Funcoes.FunGenericas.AlfaTamanhoMax(srv1.Servico.Discriminacao, 254);
-                    if (srv1.Servico.CodigoTributacaoMunicipio != null) dest.nfd.tbservico[i].codatividade = srv1.Servico.CodigoTributacaoMunicipio.ToString();
+                    if (srv1.Servico.CodigoTributacaoMunicipio != null) dest.nfd.tbservico[i].codatividade = srv1.Servico.CodigoTributacaoMunicipio;
                     else dest.nfd.tbservico[i].codatividade = "";
                     dest.nfd.tbservico[i].aliquota = srv1.Servico.Valores.Aliquota;
-                    dest.nfd.tbservico[i].impostoretido = (srv1.Servico.IssRetido == (sbyte)1).ToString();
+                    dest.nfd.tbservico[i].impostoretido = (srv1.Servico.IssRetido == 1).ToString();
                 }
 
                 if (gsOutrasDespesas != "") {
