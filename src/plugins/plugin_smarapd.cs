@@ -43,8 +43,7 @@ namespace plugins {
             var sha1 = new SHA1CryptoServiceProvider();
             var senhaArray = Encoding.Default.GetBytes(senha);
             var hashArray = sha1.ComputeHash(senhaArray);
-            string senhaBase64 = Convert.ToBase64String(hashArray);
-            return senhaBase64;
+            return Convert.ToBase64String(hashArray);
         }
         private DateTime ConverteData(string s) 
         {
@@ -56,8 +55,7 @@ namespace plugins {
         private void ConverteDecimais(XmlNode no) 
         {
             if ("pis cofins csll irrf inss valorunitario aliquota".Contains(no.LocalName)) {
-                string s = no.InnerText.Replace(".",",");
-                no.InnerText = s;
+                no.InnerText = no.InnerText.Replace(".",",");
             }
             if (!no.HasChildNodes) return;
             foreach (XmlNode n in no.ChildNodes) {
@@ -558,7 +556,6 @@ namespace plugins {
             decimal gvPercSob       = 0;
             decimal gvServBase      = 0;
             decimal gvResSob        = 0;
-            decimal gsVlrOutrasDesp = 0;
             //
             gsOutrasDespesas = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "OutrasDespesas", trps.IdentificacaoRps.Numero, trps.IdentificacaoRps.Serie, trps.IdentificacaoRps.Tipo);
             //
@@ -682,7 +679,6 @@ namespace plugins {
         //
         private nfse_smara_cancel.nfd ConverteCancelarNfseEnvio(nfsetipos.BeltaroCancelarNfseEnvio envio) 
         {
-            nfsetipos.CancelarNfseEnvio cancel = envio.CancelarNfseEnvio;
             tcInfPedidoCancelamento ped = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento;
             //
             nfse_smara_cancel.nfd dest = new nfse_smara_cancel.nfd();
@@ -881,9 +877,7 @@ namespace plugins {
         }
         //
         public decimal RateioOutrasDespesas(decimal outrasDespesas, decimal vServicos) {
-            decimal percSobra = 0;
-            percSobra = decimal.Parse(string.Format("{0:0.00}", (outrasDespesas / vServicos)));
-            return percSobra;
+            return decimal.Parse(string.Format("{0:0.00}", (outrasDespesas / vServicos)));
         }
         //
         private class DadosComunicacao {
